@@ -15,6 +15,9 @@ using Il2CppScheduleOne.UI;
 using Il2CppScheduleOne.UI.Phone;
 using UnityEngine;
 
+// MelonLoader reads this to find the mod and create Main.
+[assembly: MelonInfo(typeof(ClearMinimap.Main), "Clear Minimap", "1.0.0", "Clear Minimap developers")]
+
 namespace ClearMinimap;
 
 public sealed class Main : MelonMod

@@ -210,7 +210,7 @@ namespace ClearMinimap
             }
         }
 
-        private static Image foreground_image(POI point)
+        internal static Image foreground_image(POI point)
         {
             if (point == null || point.IconContainer == null) return null;
             Il2CppArrayBase<Image> images = point.IconContainer.GetComponentsInChildren<Image>(true);
