@@ -62,14 +62,16 @@ namespace Il2CppScheduleOne.Map
         public override void InitializeUI() => base.InitializeUI();
     }
 
-    /// <summary>Turns a world position into a place inside the map app's PoIContainer.</summary>
+    /// <summary>
+    /// Turns a world position into a place inside the map app's PoIContainer, whose centre is the
+    /// world's origin.
+    /// </summary>
     public sealed class MapPositionUtility : Singleton<MapPositionUtility>
     {
-        public Vector3 origin;
         public float pixels_per_metre = 1f;
 
         public Vector2 GetMapPosition(Vector3 worldPosition) =>
-            new((worldPosition.x - origin.x) * pixels_per_metre, (worldPosition.z - origin.z) * pixels_per_metre);
+            new(worldPosition.x * pixels_per_metre, worldPosition.z * pixels_per_metre);
     }
 }
 
