@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using Il2CppScheduleOne.Economy;
 using Il2CppScheduleOne.Map;
@@ -108,6 +109,18 @@ public sealed class World
         Dealer.AllPlayerDealers = [dealer];
         place = point<POI>("Gas Mart", new Vector3(90f, 0f, -10f), "place");
         townspeople = [townsperson("Baker", new Vector3(120f, 0f, -30f)), townsperson("Mechanic", new Vector3(95f, 0f, -60f))];
+    }
+
+    /// <summary>What the engine would show of the enabled canvases, in draw order.</summary>
+    public static List<Graphic> shown()
+    {
+        var shown = new List<Graphic>();
+        foreach (var canvas in Resources.FindObjectsOfTypeAll<Canvas>()) {
+            if (!canvas.enabled) continue;
+            var graphics = canvas.GetComponentsInChildren<Graphic>(false);
+            for (var i = 0; i < graphics.Length; i++) if (graphics[i].enabled) shown.Add(graphics[i]);
+        }
+        return shown;
     }
 
     private static Player player(string name, Vector3 at)

@@ -20,18 +20,12 @@ foreach (var control in Settings.controls)
         (control.maximum > 0 ? $" {control.minimum}-{control.maximum}" : "") + $" = {control.entry.BoxedValue}");
 
 Console.WriteLine("\nOverlay canvas (screen units, y downward):");
-foreach (var canvas in Resources.FindObjectsOfTypeAll<Canvas>()) {
-    if (!canvas.enabled) continue;
-    var graphics = canvas.GetComponentsInChildren<Graphic>(false);
-    for (var i = 0; i < graphics.Length; i++) {
-        var graphic = graphics[i];
-        if (!graphic.enabled) continue;
-        var box = graphic.rectTransform;
-        var what = graphic is Text text ? $"label \"{text.text}\"" : $"image {((RawImage)graphic).texture.name}";
-        var tint = graphic.color;
-        Console.WriteLine($"  {what,-30} at ({box.anchoredPosition.x:0.0}, {-box.anchoredPosition.y:0.0})" +
-            $" size {box.sizeDelta.x:0.#}x{box.sizeDelta.y:0.#} colour ({tint.r:0.##}, {tint.g:0.##}, {tint.b:0.##}, {tint.a:0.##})" +
-            $" angle {-box.localRotation.eulerAngles.z:0.#}");
-    }
+foreach (var graphic in World.shown()) {
+    var box = graphic.rectTransform;
+    var what = graphic is Text text ? $"label \"{text.text}\"" : $"image {((RawImage)graphic).texture.name}";
+    var tint = graphic.color;
+    Console.WriteLine($"  {what,-30} at ({box.anchoredPosition.x:0.0}, {-box.anchoredPosition.y:0.0})" +
+        $" size {box.sizeDelta.x:0.#}x{box.sizeDelta.y:0.#} colour ({tint.r:0.##}, {tint.g:0.##}, {tint.b:0.##}, {tint.a:0.##})" +
+        $" angle {-box.localRotation.eulerAngles.z:0.#}");
 }
 Console.WriteLine("\nUserData/MelonPreferences.cfg:\n" + File.ReadAllText("UserData/MelonPreferences.cfg"));

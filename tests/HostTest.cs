@@ -47,19 +47,8 @@ public abstract class HostTest : IDisposable
 
     private protected static IEnumerable<MapMarker> markers => MapMarkers.markers.Take(MapMarkers.count);
 
-    /// <summary>What the enabled overlay canvas shows, in draw order.</summary>
-    protected static List<Graphic> drawn()
-    {
-        var shown = new List<Graphic>();
-        foreach (var canvas in Resources.FindObjectsOfTypeAll<Canvas>().Where(canvas => canvas.enabled)) {
-            var graphics = canvas.GetComponentsInChildren<Graphic>(false);
-            for (var i = 0; i < graphics.Length; i++) if (graphics[i].enabled) shown.Add(graphics[i]);
-        }
-        return shown;
-    }
-
     /// <summary>The drawn image of a texture, or label of a text, by name; null when not drawn.</summary>
-    protected static Graphic drawn(string name) => drawn().SingleOrDefault(graphic =>
+    protected static Graphic drawn(string name) => World.shown().SingleOrDefault(graphic =>
         graphic is RawImage image ? image.texture.name == name : ((Text)graphic).text == name);
 
     public void Dispose()

@@ -49,7 +49,7 @@ public sealed class MainTests : HostTest
         start();
         frame();
         Assert.Equal(conflict, log.ToString().Contains("Disable the other minimap mod"));
-        Assert.Equal(conflict, drawn().Count == 0);
+        Assert.Equal(conflict, World.shown().Count == 0);
     }
 
     [Fact]
@@ -127,19 +127,19 @@ public sealed class MainTests : HostTest
         }) {
             hide();
             frame();
-            Assert.Empty(drawn());
+            Assert.Empty(World.shown());
             show();
             frame();
-            Assert.NotEmpty(drawn());
+            Assert.NotEmpty(World.shown());
         }
         // Outside the "Main" scene, and disabled, the settings screen still shows the panel alone.
         mod.OnSceneWasUnloaded(1, "Main");
         frame();
-        Assert.Empty(drawn());
+        Assert.Empty(World.shown());
         enabled.Value = false;
         MenuScreen.Current = new SettingsScreen { IsOpen = true };
         frame();
-        Assert.Equal("white", ((RawImage)Assert.Single(drawn())).texture.name);
+        Assert.Equal("white", ((RawImage)Assert.Single(World.shown())).texture.name);
     }
 
     [Fact]
@@ -161,14 +161,14 @@ public sealed class MainTests : HostTest
         Player.PlayerList = null;
         frame();
         frame();
-        Assert.Empty(drawn());
+        Assert.Empty(World.shown());
         Assert.Single(Regex.Matches(log.ToString(), "Hidden after a game API failure"));
         Player.PlayerList = [world.local, world.teammate];
         frame();
-        Assert.Empty(drawn());
+        Assert.Empty(World.shown());
         mod.OnSceneWasInitialized(1, "Main");
         frame();
-        Assert.NotEmpty(drawn());
+        Assert.NotEmpty(World.shown());
     }
 
     [Fact]

@@ -20,8 +20,8 @@ public sealed class MinimapViewTests : HostTest
         frame();
         // The panel's box, then the map: the player sits at map pixel (200, -100) of 2048, and
         // 320 map pixels are shown.
-        var map = (RawImage)drawn()[1];
-        Assert.Equal(drawn("white"), drawn()[0]);
+        var map = (RawImage)World.shown()[1];
+        Assert.Equal(drawn("white"), World.shown()[0]);
         Assert.Equal(map, drawn("map"));
         at("white", centre_x, centre_y);
         at("map", centre_x, centre_y);
