@@ -15,7 +15,6 @@ namespace MelonLoader
         public Type SystemType => type;
         public string Name => name;
         public string Version => version;
-        public string Author => author;
     }
 
     public abstract class MelonTypeBase<T>

@@ -42,10 +42,9 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeSelf { get; private set; } = true;
+        public bool activeSelf { get; } = true;
         public bool activeInHierarchy =>
             activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public void SetActive(bool value) => activeSelf = value;
         public T AddComponent<T>() where T : Component, new() => (T)attach(new T());
 
         private Component attach(Component component)
