@@ -15,6 +15,7 @@ namespace MelonLoader
         public Type SystemType => type;
         public string Name => name;
         public string Version => version;
+        public string Author => author;
     }
 
     public abstract class MelonTypeBase<T>
