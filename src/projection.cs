@@ -61,8 +61,8 @@ namespace ClearMinimap
             count = 0;
             var local = Player.Local;
 
-            var peer_count = Math.Min(Player.PlayerList.Count, 16);
-            for (var i = 0; i < peer_count; i++) {
+            var list_count = Math.Min(Player.PlayerList.Count, 16);
+            for (var i = 0; i < list_count; i++) {
                 var peer = Player.PlayerList[i];
                 if (peer == null || peer == local) continue;
                 var name = peer.PlayerName;
@@ -74,8 +74,8 @@ namespace ClearMinimap
                     icon?.sprite, peer.transform, icon != null ? icon.color : Color.white));
             }
 
-            peer_count = Math.Min(Contract.Contracts.Count, 32);
-            for (var i = 0; i < peer_count; i++) {
+            list_count = Math.Min(Contract.Contracts.Count, 32);
+            for (var i = 0; i < list_count; i++) {
                 var contract = Contract.Contracts[i];
                 // Contracts run by a dealer are skipped. Only contracts with no dealer become Deal
                 // markers.
@@ -94,8 +94,8 @@ namespace ClearMinimap
                     icon != null ? icon.color : Color.white));
             }
 
-            peer_count = Math.Min(Quest.ActiveQuests.Count, 32);
-            for (var i = 0; i < peer_count && count < markers.Length; i++) {
+            list_count = Math.Min(Quest.ActiveQuests.Count, 32);
+            for (var i = 0; i < list_count && count < markers.Length; i++) {
                 var quest = Quest.ActiveQuests[i];
                 // Contracts were handled above. Only tracked, active, non-contract quests add
                 // objectives.
@@ -116,8 +116,8 @@ namespace ClearMinimap
                 }
             }
 
-            peer_count = Math.Min(Property.OwnedProperties.Count, 32);
-            for (var i = 0; i < peer_count; i++) {
+            list_count = Math.Min(Property.OwnedProperties.Count, 32);
+            for (var i = 0; i < list_count; i++) {
                 var property = Property.OwnedProperties[i];
                 if (property == null) continue;
                 var position = property.PoI != null
@@ -150,8 +150,8 @@ namespace ClearMinimap
             }
 
             var dealers = Dealer.AllPlayerDealers;
-            peer_count = dealers != null ? Math.Min(dealers.Count, 32) : 0;
-            for (var i = 0; i < peer_count && count < markers.Length; i++) {
+            list_count = dealers != null ? Math.Min(dealers.Count, 32) : 0;
+            for (var i = 0; i < list_count && count < markers.Length; i++) {
                 var dealer = dealers[i];
                 if (dealer == null || !dealer.IsRecruited || !dealer.gameObject.activeInHierarchy) continue;
                 var poi = dealer.DealerPoI;
