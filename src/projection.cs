@@ -261,7 +261,7 @@ namespace ClearMinimap
         /// <summary>
         /// Holds one entry more than MapMarkers.markers.
         /// </summary>
-        private readonly Sample[] samples = new Sample[97];
+        private readonly Sample[] samples = new Sample[MapMarkers.markers.Length + 1];
         private int count;
 
         public System.Numerics.Vector2 sample(long identity, System.Numerics.Vector2 target, int frame, float seconds)
