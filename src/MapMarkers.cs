@@ -118,8 +118,8 @@ static class MapMarkers {
             string text = point.MainText;
             if (string.IsNullOrWhiteSpace(text)) continue;
             var icon = foreground_image(point);
-            var kind = MapProjection.objective_icon(point.UIPrefab != null ? point.UIPrefab.name.ToString()
-                : point.UI.name.ToString()) ? MarkerKind.Objective : MarkerKind.Separate;
+            var kind = MapProjection.objective_icon(point.UIPrefab != null ? point.UIPrefab.name
+                : point.UI.name) ? MarkerKind.Objective : MarkerKind.POI;
             add(new(point.transform.position, text, kind, point.Pointer, icon != null ? icon.sprite : null,
                 point.transform, icon != null ? icon.color : Color.white));
         }
@@ -133,7 +133,7 @@ static class MapMarkers {
         for (int i = Math.Min(images.Length, 32) - 1; i >= 0; i--) {
             var image = images[i];
             if (image != null && image.enabled && image.gameObject.activeSelf && image.color.a > 0 &&
-                image.sprite != null && MapProjection.foreground_icon(image.gameObject.name.ToString())) return image;
+                image.sprite != null && MapProjection.foreground_icon(image.gameObject.name)) return image;
         }
         return null;
     }
